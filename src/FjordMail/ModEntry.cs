@@ -279,6 +279,41 @@ internal class ModuleHelperProxy : DispatchProxy
     private object? WriteConfig(MethodInfo method, object value) { return null; }
 }
 
+/// <summary>
+/// Reads the module's own i18n/<locale>.json in the host's locale; a key missing there comes from
+/// the module's i18n/default.json, and a key in neither comes back in the host's missing form.
+/// </summary>
+internal sealed class ModuleTranslationHelper : ITranslationHelper
+{
+    private static readonly Json.JsonSerializerOptions Options = new()
+    {
+        ReadCommentHandling = Json.JsonCommentHandling.Skip,
+        AllowTrailingCommas = true
+    };
+    private readonly IModHelper Inner;
+    private readonly string Folder;
+
+    public ModuleTranslationHelper(IModHelper inner, string key, string legacyId)
+    {
+        Inner = inner;
+        Folder = Path.Combine(inner.DirectoryPath, "modules", key, "i18n");
+        ModID = legacyId;
+    }
+
+    public string ModID { get; }
+    public string Locale => Inner.Translation.Locale;
+    public Translation Get(string key) => new(key, Find(Locale, key) ?? Find("default", key));
+
+    private string? Find(string locale, string key)
+    {
+        string path = Path.Combine(Folder, (locale.Length == 0 ? "default" : locale) + ".json");
+        if (!PackageFiles.FileExists(path))
+            return null;
+        var values = Json.JsonSerializer.Deserialize<Dictionary<string, string>>(PackageFiles.ReadAllText(path), Options);
+        return values is not null && values.TryGetValue(key, out string? text) ? text : null;
+    }
+}
+
 internal class ModuleDataProxy : DispatchProxy
 {
     private IDataHelper Inner = null!;
