@@ -203,6 +203,7 @@ internal class ModuleHelperProxy : DispatchProxy
         helper.Data = ModuleDataProxy.Create(inner.Data, "modules/" + key);
         helper.Translations = new ModuleTranslationHelper(inner, key, legacyId);
         helper.Registry = ModuleRegistryProxy.Create(inner.ModRegistry, legacyId, resolveModule);
+        MigrateLegacyConfig(inner, key, legacyId);
         return proxy;
     }
 
@@ -276,7 +277,13 @@ internal class ModuleHelperProxy : DispatchProxy
         // a public parameterless constructor.
         return configMethod.Invoke(Inner.Data, new object?[] { "modules/" + Key + "/config.json" }) ?? Activator.CreateInstance(configType);
     }
-    private object? WriteConfig(MethodInfo method, object value) { return null; }
+    private object? WriteConfig(MethodInfo method, object value)
+    {
+        Type configType = method.GetGenericArguments()[0];
+        var configMethod = typeof(IDataHelper).GetMethod(nameof(IDataHelper.WriteJsonFile))!.MakeGenericMethod(configType);
+        configMethod.Invoke(Inner.Data, new[] { "modules/" + Key + "/config.json", value });
+        return null;
+    }
 }
 
 /// <summary>
