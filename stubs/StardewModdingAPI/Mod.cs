@@ -73,7 +73,6 @@ public interface IModInfo
 public interface IManifest
 {
     string Name { get; }
-    string UniqueID { get; }
 }
 
 public interface IMonitor
