@@ -48,7 +48,7 @@ public sealed class ModEntry : Mod
             var path = Path.Combine(Helper.DirectoryPath, "modules", definition.Key, definition.Assembly);
             // Single requires exactly one concrete Mod type in the assembly; zero or several makes
             // the load fail.
-            Type? type = PackageFiles.LoadAssembly(path).GetTypes()
+            Type type = PackageFiles.LoadAssembly(path).GetTypes()
                 .Single(type => !type.IsAbstract && typeof(Mod).IsAssignableFrom(type));
             Mod module = (Mod)Activator.CreateInstance(type)!;
             // Helper, Monitor and ModManifest are injected through reflection before Entry runs,
@@ -195,7 +195,7 @@ internal class ModuleHelperProxy : DispatchProxy
     public static IModHelper Create(IModHelper inner, string key, string legacyId, Func<string, Mod?> resolveModule)
     {
         IModHelper proxy = Create<IModHelper, ModuleHelperProxy>();
-        var helper = (ModuleHelperProxy)(object)proxy;
+        var helper = (ModuleHelperProxy)proxy;
         helper.Inner = inner;
         helper.Key = key;
         helper.Root = Path.Combine(inner.DirectoryPath, "modules", key);
@@ -328,7 +328,7 @@ internal class ModuleDataProxy : DispatchProxy
     public static IDataHelper Create(IDataHelper inner, string prefix)
     {
         IDataHelper proxy = Create<IDataHelper, ModuleDataProxy>();
-        var helper = (ModuleDataProxy)(object)proxy;
+        var helper = (ModuleDataProxy)proxy;
         helper.Inner = inner;
         helper.Prefix = prefix.TrimEnd('/');
         return proxy;
@@ -353,7 +353,7 @@ internal class ModuleRegistryProxy : DispatchProxy
     public static IModRegistry Create(IModRegistry inner, string id, Func<string, Mod?> resolve)
     {
         IModRegistry proxy = Create<IModRegistry, ModuleRegistryProxy>();
-        var registry = (ModuleRegistryProxy)(object)proxy;
+        var registry = (ModuleRegistryProxy)proxy;
         registry.Inner = inner;
         registry.Id = id;
         registry.Resolve = resolve;
@@ -397,7 +397,7 @@ internal class ModuleContentProxy : DispatchProxy
     public static IModContentHelper Create(IModContentHelper inner, string prefix, string id)
     {
         IModContentHelper proxy = Create<IModContentHelper, ModuleContentProxy>();
-        var helper = (ModuleContentProxy)(object)proxy;
+        var helper = (ModuleContentProxy)proxy;
         helper.Inner = inner;
         helper.Prefix = prefix.TrimEnd('/');
         helper.Id = id;
